@@ -1,0 +1,8 @@
+using SuperFantasyKingdom;
+using TMPro;
+using UnityEngine.UI;
+using HarmonyLib;
+
+namespace PinABuildCost
+{
+}
