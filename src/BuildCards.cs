@@ -58,16 +58,17 @@ namespace PinABuildCost
             if (IsBonusList(size))
                 return;
 
-            PinPlugin.TryAttach(() =>
-            {
-                // Taken once, so the pin completes only if the prefab was in the roster when the
-                // card was drawn and later leaves it.
-                bool trackedRoster = InRoster(prefab);
-                PinTarget target = new PinTarget(prefab, prefab.GetTitle(), () => prefab.GetCost(false), 0,
-                    cost => CanOffer(prefab),
-                    () => trackedRoster && !InRoster(prefab));
-                PinRow.Create(card, card.GetComponent<Button>(), target);
-            });
+            PinPlugin.TryAttach(() => PinRow.Create(card, card.GetComponent<Button>(), ForPrefab(prefab)));
+        }
+
+        internal static PinTarget ForPrefab(BuildingCity prefab)
+        {
+            // Taken once, so the pin completes only if the prefab was in the roster when the
+            // card was drawn and later leaves it.
+            bool trackedRoster = InRoster(prefab);
+            return new PinTarget(prefab, prefab.GetTitle(), () => prefab.GetCost(false), 0,
+                cost => CanOffer(prefab),
+                () => trackedRoster && !InRoster(prefab));
         }
 
         private static bool InRoster(BuildingCity prefab)

@@ -17,7 +17,7 @@ namespace PinABuildCost
 		// no object, gets no pin button.
 		static void Postfix(UIBuildingOverlayElementCityEvent __instance, Building building, GameObject __result)
 		{
-			if (!(building is Buildings.BuildingCastle) || __result == null) {
+			if (!(building is BuildingCastle) || __result == null) {
 				return;
 			}
 			UIBuildingOverlayElementCityEvent offer = __instance;
@@ -30,8 +30,6 @@ namespace PinABuildCost
 				return;
 			}
 
-			// The captured cityEvent is the event shown when the card was drawn. The completion
-			// check below compares it with the card's current event.
 			PinPlugin.TryAttach(delegate {
 				Button purchase = __result.GetComponent<Button>();
 				if (purchase == null) {
@@ -47,9 +45,18 @@ namespace PinABuildCost
 					}
 				}
 
-				// May return null. A null result counts as not retired.
-				System.Func<bool> retired = UpgradeCards.TrackRemoval(building, offer);
-				var target = new PinTarget(building, building.GetTitle() + " · " + label,
+				PinRow row = PinRow.Create(__result, purchase, ForEvent(building, offer, label));
+				GamepadManager.Instance.SetGameObjectToSelect(row.gameObject, false);
+			});
+		}
+
+		internal static PinTarget ForEvent(Building building, UIBuildingOverlayElementCityEvent offer, string label) {
+			// The captured cityEvent is the event shown when the target is built. The completion
+			// check below compares it with the card's current event.
+			CityEvent cityEvent = offer.eventToTrigger;
+			// May return null. A null result counts as not retired.
+			System.Func<bool> retired = UpgradeCards.TrackRemoval(building, offer);
+			return new PinTarget(building, building.GetTitle() + " · " + label,
 					() => Costs(offer), 0,
 					cost => CityManager.Instance.DidCityEventHappen(offer.ConditionGreyedOut)
 						&& ResourceManager.Instance.CanBeBuilt(cost),
@@ -64,9 +71,6 @@ namespace PinABuildCost
 						}
 						return true;
 					}, "castle", null, offer);
-				PinRow row = PinRow.Create(__result, purchase, target);
-				GamepadManager.Instance.SetGameObjectToSelect(row.gameObject, false);
-			});
 		}
 
 		// Read on every call, so a pinned price follows the card's current m_Cost.

@@ -32,11 +32,14 @@ internal static class WorldBuildOffers
         });
     }
 
-    internal static PinTarget ForCallback(UnityAction call, ResourceAmount quote)
+    internal static PinTarget ForCallback(UnityAction call, ResourceAmount quote) =>
+        ForSource(call.Target as MonoBehaviour, call.Method.Name, quote);
+
+    internal static PinTarget ForSource(MonoBehaviour source, string method, ResourceAmount quote)
     {
         // The bonfire count is taken when the offer is shown. The pin completes once the count
         // passes it, so 2 unlocked gives a pin for level 3.
-        if (call.Target is BuildingWitch witch && call.Method.Name == "UnlockBonfire")
+        if (source is BuildingWitch witch && method == "UnlockBonfire")
         {
             int count = RaceDataManager.Instance.GetBonfiresUnlocked();
             return Single(witch, "Bonfire Unlock", () => quote,
@@ -44,14 +47,14 @@ internal static class WorldBuildOffers
         }
         // Every other offer is recognised by its owner's "Callback" method, so anything else gets
         // no pin.
-        if (call.Method.Name != "Callback") return null;
+        if (method != "Callback") return null;
 
-        if (call.Target is RepairableBuilding repair)
+        if (source is RepairableBuilding repair)
         {
             var city = AccessTools.FieldRefAccess<RepairableBuilding, BuildingCity>(repair, "toSpawn");
             return Single(repair, city.GetTitle(), () => repair.cost);
         }
-        if (call.Target is BuildingSpotWorld spot)
+        if (source is BuildingSpotWorld spot)
         {
             ResourceType resourceType = AccessTools.FieldRefAccess<BuildingSpotWorld, ResourceType>(spot, "resource");
             // Falls back to the enum name when the race has no data for the resource.
@@ -62,7 +65,7 @@ internal static class WorldBuildOffers
             // so later price changes show up.
             return Single(spot, category + " · Rebuild", () => new ResourceAmount(quote.type, price(spot)));
         }
-        if (call.Target is BuildingWorldStartingResource site)
+        if (source is BuildingWorldStartingResource site)
         {
             // Captured once, so the pin tracks one tier and is done as soon as the site reaches
             // it.
@@ -72,7 +75,7 @@ internal static class WorldBuildOffers
                 () => ResourceManager.Instance.GetStars() >= AccessTools.FieldRefAccess<BuildingWorldStartingResource, int>(site, "requiredStars"),
                 cost => ResourceManager.Instance.CanBeBuilt(cost));
         }
-        if (call.Target is RaceUnlockablePlaceholder unlock)
+        if (source is RaceUnlockablePlaceholder unlock)
         {
             // There is no completion check here; WorldUnlockCompletion clears this pin after the
             // upgrade.

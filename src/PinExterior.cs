@@ -29,25 +29,29 @@ internal static class CapacityCards
         if (__result == null) return;
         PinPlugin.TryAttach(() =>
         {
+            string leaf = __result.transform.Find("TextName").GetComponent<TMP_Text>().text;
+            var row = PinRow.Create(__result, __result.GetComponent<Button>(), ForCapacity(building, __instance, leaf));
+            // Gamepad focus moves to the pin row so it can be reached without a mouse.
+            GamepadManager.Instance.SetGameObjectToSelect(row.gameObject);
+        });
+    }
+
+    internal static PinTarget ForCapacity(Building building, UIBuildingOverlayElementPortal portal, string leaf)
+    {
             ResourceType resource = building.GetBuildingType() == BuildingType.ConcentricWalls
                 ? ResourceType.WallUpgrades : ResourceType.TowerUpgrades;
             // With 2 raises done, the pin tracks raise 3 and is complete once the quantity reaches
             // 3.
             int next = building.GetResourceQuantity(resource) + 1;
             // May return null. In that case removal never completes the pin.
-            Func<bool> retired = UpgradeCards.TrackRemoval(building, __instance);
+            Func<bool> retired = UpgradeCards.TrackRemoval(building, portal);
             var needsSpace = AccessTools.FieldRefAccess<UIBuildingOverlayElementPortal, bool>(
                 "checkIfSpaceForUnit");
-            string leaf = __result.transform.Find("TextName").GetComponent<TMP_Text>().text;
-            var tier = new PinTarget(building, building.GetTitle() + " · " + leaf,
-                () => Price(__instance, building.GetResourceQuantity(resource)), next,
+            return new PinTarget(building, building.GetTitle() + " · " + leaf,
+                () => Price(portal, building.GetResourceQuantity(resource)), next,
                 cost => ResourceManager.Instance.CanBeBuilt(cost) && !DaytimeManager.Instance.IsNight()
-                    && (!needsSpace(__instance) || UnitManager.Instance.CanAddMoreUnits()),
-                () => (retired?.Invoke() ?? false) || building.GetResourceQuantity(resource) >= next, "capacity", null, __instance);
-            var row = PinRow.Create(__result, __result.GetComponent<Button>(), tier);
-            // Gamepad focus moves to the pin row so it can be reached without a mouse.
-            GamepadManager.Instance.SetGameObjectToSelect(row.gameObject);
-        });
+                    && (!needsSpace(portal) || UnitManager.Instance.CanAddMoreUnits()),
+                () => (retired?.Invoke() ?? false) || building.GetResourceQuantity(resource) >= next, "capacity", null, portal);
     }
 }
 

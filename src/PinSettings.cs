@@ -42,3 +42,14 @@ internal sealed class PinSettings
   internal bool AllowsShortcut(bool controller) =>
     controller ? controllerShortcut.Value : keyboardShortcut.Value;
 }
+
+/// <summary>
+/// Saved by name in the config file. MissingOnly lists only short materials; Compact shortens the
+/// quantity labels.
+/// </summary>
+internal enum ChecklistMode { Full, MissingOnly, Compact }
+
+/// <summary>
+/// Which side of the header's resource bar PinHud tries first.
+/// </summary>
+internal enum HudPlacement { Automatic, PreferLeft, PreferRight }

@@ -41,12 +41,7 @@ namespace PinABuildCost
 
                 PinPlugin.TryAttach(() =>
                 {
-                    // The level is the next upgrade, e.g. 2 after one upgrade. The price is reread
-                    // through the private GetCosts on every call.
-                    PinTarget target = new PinTarget(building, building.GetTitle() + " · " + title.text,
-                        () => Price(__instance, building), building.GetUpgradeAmount() + 1,
-                        cost => building.CanBeUpgraded() && ResourceManager.Instance.CanBeBuilt(cost),
-                        TrackRemoval(building, __instance), panel: __instance);
+                    PinTarget target = ForUpgrade(building, __instance, title.text);
                     PinRow row = PinRow.Create(card.gameObject, purchase, target,
                         purchase.transform.parent as RectTransform, null, purchase.transform as RectTransform);
                     GamepadManager.Instance.SetGameObjectToSelect(row.gameObject, false);
@@ -55,11 +50,23 @@ namespace PinABuildCost
             }
         }
 
+        internal static PinTarget ForUpgrade(Building building, UIBuildingOverlayElementUpgrade upgrade, string label)
+        {
+            // The level is the next upgrade, e.g. 2 after one upgrade. The price is reread
+            // through the private GetCosts on every call.
+            return new PinTarget(building, building.GetTitle() + " · " + label,
+                () => Price(upgrade, building), building.GetUpgradeAmount() + 1,
+                cost => building.CanBeUpgraded() && ResourceManager.Instance.CanBeBuilt(cost),
+                TrackRemoval(building, upgrade), definition: upgrade);
+        }
+
+        internal static UIBuildingOverlay Overlay(Building building) => building.GetComponent<UIBuildingOverlay>();
+
         // Returns null when the element is not listed now, so there is no removal check. Otherwise
         // the pin completes once the overlay is destroyed or drops the element.
         internal static Func<bool> TrackRemoval(Building building, UIBuildingOverlayElement element)
         {
-            UIBuildingOverlay overlay = building.GetComponent<UIBuildingOverlay>();
+            UIBuildingOverlay overlay = Overlay(building);
             if (overlay == null || overlay.buttons?.Contains(element) != true)
                 return null;
             return () => overlay == null || overlay.buttons?.Contains(element) != true;
