@@ -193,7 +193,7 @@ namespace PinABuildCost {
 		/// of them has changed since the last call.
 		/// </summary>
 		void Position() {
-			var screen = Bounds(viewport), reserved = book != null && book.gameObject.activeInHierarchy ? Bounds(book) : bar.rect;
+			Rect screen = Bounds(viewport), reserved = book != null && book.gameObject.activeInHierarchy ? Bounds(book) : bar.rect;
 			RectTransform activeSelection = selection != null && selection.gameObject.activeInHierarchy ? selection : tabs;
 			// When the empty overlay is showing children, its last child becomes the obstacle
 			// instead of the selection or tabs panel.
