@@ -13,16 +13,16 @@ using UnityEngine.UI;
 
 namespace SuperFantasyKingdom.UI
 {
-    internal static class Cards
+    public static class Cards
     {
-        internal static GameObject Child(Transform parent, string name, params System.Type[] components)
+        public static GameObject Child(Transform parent, string name, params System.Type[] components)
         {
             var child = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
             child.transform.SetParent(parent, false);
             return child;
         }
 
-        internal static TMP_Text Label(Transform parent, string name, string text)
+        public static TMP_Text Label(Transform parent, string name, string text)
         {
             var label = Child(parent, name, typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
             label.text = text;
@@ -30,7 +30,7 @@ namespace SuperFantasyKingdom.UI
         }
 
         /// <summary>A clickable card with a button on its root and one text child per name.</summary>
-        internal static GameObject Card(Transform parent, string name, UnityAction click, params (string child, string text)[] texts)
+        public static GameObject Card(Transform parent, string name, UnityAction click, params (string child, string text)[] texts)
         {
             GameObject card = Child(parent, name, typeof(Image), typeof(Button));
             ((RectTransform)card.transform).sizeDelta = new Vector2(400, 80);
@@ -41,7 +41,7 @@ namespace SuperFantasyKingdom.UI
         }
 
         /// <summary>Deactivates and destroys every card drawn before.</summary>
-        internal static void Clear(Transform content)
+        public static void Clear(Transform content)
         {
             foreach (Transform child in content.Cast<Transform>().ToList())
             {

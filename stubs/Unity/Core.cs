@@ -105,6 +105,10 @@ public class Object
                 var array = (Array)a.Clone();
                 for (int i = 0; i < a.Length; i++) array.SetValue(CopyValue(a.GetValue(i), map), i);
                 return array;
+            case IDictionary d when d.GetType().IsGenericType && d.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>):
+                var dictionary = (IDictionary)Activator.CreateInstance(d.GetType());
+                foreach (DictionaryEntry entry in d) dictionary[entry.Key] = CopyValue(entry.Value, map);
+                return dictionary;
             case IList l when l.GetType().IsGenericType && l.GetType().GetGenericTypeDefinition() == typeof(List<>):
                 var list = (IList)Activator.CreateInstance(l.GetType());
                 foreach (var item in l) list.Add(CopyValue(item, map));

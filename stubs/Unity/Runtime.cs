@@ -40,7 +40,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string version { get; set; } = "1.0.0";
+        public static string version { get; set; } = "0.8.071";
     }
 
     public static class Debug
