@@ -108,12 +108,13 @@ public sealed class Kingdom
         k.Message.SetActive(false);
 
         // The race: designs for small plots and outposts, the castle, and a unit that can evolve.
+        RaceManager.Instance.multipleTimes.Add(BuildingType.House);
         Design("House", "House", BuildingType.House, BuildingSize.Small, 2, new ResourceAmount(ResourceType.Wood, 20), new ResourceAmount(ResourceType.Stone, 10));
         Design("Farm", "Farm", BuildingType.Farm, BuildingSize.Small, 1, new ResourceAmount(ResourceType.Wood, 15));
         Design("Shrine", "Shrine", BuildingType.Shrine, BuildingSize.BonusMinor, 0, new ResourceAmount(ResourceType.Gold, 5));
         var castle = Design("Castle", "Castle", BuildingType.Castle, BuildingSize.Castle, 0);
         castle.GetComponent<UIBuildingOverlay>().buttons.Add(new UIBuildingOverlayElementCityEvent(
-            Text("Wall", "Build Wall"), Text("WallInfo", "Surrounds the city"), CityEvent.Wall, new ResourceAmount(ResourceType.Gold, 50)));
+            Text("UpgradeCastle", "Upgrade Castle"), Text("UpgradeCastleInfo", "A bigger keep"), CityEvent.UpgradeCastle, new ResourceAmount(ResourceType.Gold, 50)));
         var house = RaceManager.Instance.designs[0].GetComponent<BuildingCity>();
         house.GetComponent<UIBuildingOverlay>().buttons.Add(new UIBuildingOverlayElementUpgrade(Text("HouseUp", "Upgrade House"),
             Text("HouseUpInfo", "More villagers"), new[] { new ResourceAmount(ResourceType.Wood, 25) }, new[] { new ResourceAmount(ResourceType.Stone, 40) }));
@@ -126,7 +127,7 @@ public sealed class Kingdom
         (archer.identifier, archer.entityIdentifier, archer.unitName, archer.rank, archer.hasRanks, archer.upgradeCost) =
             (1, "Archer", "Archer", 2, true, new ResourceAmount(ResourceType.Gold, 60));
         var ranger = new GameObject("Archer3", typeof(Unit)).GetComponent<Unit>();
-        (ranger.entityIdentifier, ranger.unitName, ranger.rank, ranger.hasRanks) = ("Archer", "Ranger", 3, true);
+        (ranger.entityIdentifier, ranger.unitName, ranger.rank) = ("Archer3", "Ranger", 3);
         Resources.Add("Units/Archer3", ranger.gameObject);
         AddressablesManager.Instance.units.Add(ranger);
         UnitManager.Instance.units.Add(archer);
