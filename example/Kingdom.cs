@@ -21,6 +21,8 @@ public sealed class Kingdom
     public GameObject Managers, Canvas, Header, Plot, Message, Witch;
     public UIOverlayBuildingSelection Selection;
     public BuildingCity Castle, House, Tower, Outpost;
+    /// <summary>The outpost's evolution circle, where a unit of another race can rank up.</summary>
+    public GameObject Circle;
     public PlayerInput Input;
 
     static GameObject Ui(string name, Transform parent, float width, float height, params System.Type[] components)
@@ -126,6 +128,7 @@ public sealed class Kingdom
         var archer = new GameObject("Archer1", typeof(Unit)).GetComponent<Unit>();
         (archer.identifier, archer.entityIdentifier, archer.unitName, archer.rank, archer.hasRanks, archer.upgradeCost) =
             (1, "Archer", "Archer", 2, true, new ResourceAmount(ResourceType.Gold, 60));
+        archer.race = Race.Elves;
         var ranger = new GameObject("Archer3", typeof(Unit)).GetComponent<Unit>();
         (ranger.entityIdentifier, ranger.unitName, ranger.rank) = ("Archer3", "Ranger", 3);
         Resources.Add("Units/Archer3", ranger.gameObject);
@@ -140,6 +143,10 @@ public sealed class Kingdom
         k.Plot = new GameObject("Plot", typeof(BuildingButton));
         k.Plot.transform.position = new Vector3(400, 0);
         RaceManager.Instance.buildingButtons.Add(k.Plot.transform);
+        k.Circle = new GameObject("EvolutionCircle", typeof(BuildingButton));
+        k.Circle.GetComponent<BuildingButton>().size = BuildingSize.EvolutionCircle;
+        k.Circle.transform.position = new Vector3(300, 50);
+        RaceManager.Instance.buildingButtons.Add(k.Circle.transform);
 
         // A world site: the witch sells bonfire unlocks through the message dialog.
         k.Witch = new GameObject("Witch", typeof(BuildingWitch));

@@ -51,7 +51,7 @@ namespace PinABuildCost
 		}
 
 		internal static PinTarget ForEvent(Building building, UIBuildingOverlayElementCityEvent offer, string label) {
-			// The captured cityEvent is the event shown when the target is built. The completion
+			// The captured cityEvent is the event shown when the card was drawn. The completion
 			// check below compares it with the card's current event.
 			CityEvent cityEvent = offer.eventToTrigger;
 			// May return null. A null result counts as not retired.

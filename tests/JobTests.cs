@@ -84,7 +84,7 @@ public sealed class JobTests : System.IDisposable
     [Fact]
     public void PinningAnOutpostUnitEvolution()
     {
-        kingdom.Selection.GenerateSelection(kingdom.Outpost.gameObject, BuildingSize.Outpost);
+        kingdom.Selection.GenerateSelection(kingdom.Circle, BuildingSize.Outpost);
         Program.PinRows(kingdom.Selection.transform).Single().Press();
         Refresh();
         Assert.Equal("Ranger · Outpost", Program.HudLines()[0]);
@@ -98,16 +98,28 @@ public sealed class JobTests : System.IDisposable
         Assert.Equal("Bonfire Unlock · Lv 1", plugin.Pinned.Title);
     }
 
+    /// <summary>The owner's offer is pinned, saved, and pinned again when its owner draws the card after a load.</summary>
     [Fact]
-    public void AnotherPlugInAttachesAPinRow()
+    public void AnotherPlugInAttachesAPinRowThatASaveKeeps()
     {
-        kingdom.Message.SetActive(true);
-        var card = Cards.Card(kingdom.Message.transform, "Offer", () => { });
-        var button = card.GetComponent<Button>();
-        Assert.False(PinCostApi.Attach(card, button, kingdom.House, " ", "Feast", () => new ResourceAmount[0], () => false));
-        Assert.True(PinCostApi.Attach(card, button, kingdom.House, "feast", "Feast", () => new[] { new ResourceAmount(ResourceType.Gold, 5) }, () => false));
+        bool AttachFeast(string operation)
+        {
+            kingdom.Message.SetActive(true);
+            var card = Cards.Card(kingdom.Message.transform, "Offer", () => { });
+            return PinCostApi.Attach(card, card.GetComponent<Button>(), CityManager.Instance.GetBuilding(BuildingType.House), operation, "Feast",
+                () => new[] { new ResourceAmount(ResourceType.Gold, 5) }, () => false);
+        }
+        Assert.False(AttachFeast(" "));
+        Assert.True(AttachFeast("feast"));
         Program.PinRows(kingdom.Message.transform).Single().Press();
         Assert.Equal("mod:feast", plugin.Pinned.Operation);
+        GameDataManager.Instance.SaveGame();
+        Host.RunFrame();
+        GameDataManager.Instance.LoadGame();
+        Refresh();
+        Assert.Null(plugin.Pinned);
+        AttachFeast("feast");
+        Assert.Equal("mod:feast", plugin.Pinned?.Operation);
     }
 
     [Fact]
@@ -130,17 +142,27 @@ public sealed class JobTests : System.IDisposable
         Assert.Single(AlertManager.Instance.shown);
     }
 
-    [Fact]
-    public void SaveAndLoadKeepThePin()
+    /// <summary>Each saved kind resolves through its own lookup after the kingdom is loaded again.</summary>
+    [Theory]
+    [InlineData("build"), InlineData("upgrade"), InlineData("castle"), InlineData("capacity"), InlineData("evolution"), InlineData("world")]
+    public void SaveAndLoadKeepThePin(string kind)
     {
-        PinOverlayCard(kingdom.House);
+        if (kind is "upgrade" or "castle" or "capacity") PinOverlayCard(kind == "upgrade" ? kingdom.House : kind == "castle" ? kingdom.Castle : kingdom.Tower);
+        if (kind is "build" or "evolution")
+        {
+            kingdom.Selection.GenerateSelection(kind == "build" ? kingdom.Plot : kingdom.Circle, kind == "build" ? BuildingSize.Small : BuildingSize.Outpost);
+            Program.PinRows(kingdom.Selection.transform)[0].Press();
+        }
+        if (kind == "world") Program.PinRows(kingdom.OfferBonfire().transform.parent.parent).Single().Press();
+        string saved = JsonUtility.ToJson(CheckpointOffer.Capture(plugin.Pinned));
         GameDataManager.Instance.SaveGame();
         Host.RunFrame();
-        Program.PinRows(OverlayManager.Instance.GetOverlaySelection()).Single().Press();
+        plugin.Toggle(plugin.Pinned);
         Assert.Null(plugin.Pinned);
         GameDataManager.Instance.LoadGame();
         Refresh();
-        Assert.Equal("House · Upgrade House · Lv 1", plugin.Pinned?.Title);
+        Assert.Contains("\"kind\":\"" + kind, saved);
+        Assert.Equal(saved, JsonUtility.ToJson(CheckpointOffer.Capture(plugin.Pinned)));
     }
 
     [Fact]

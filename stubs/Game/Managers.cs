@@ -16,6 +16,7 @@ namespace SuperFantasyKingdom
         public static GameManager Instance;
         public static event Action OnGameInit;
         bool loaded, unloading;
+        int loadedFrame;
 
         void Awake() => Instance = this;
         void OnDestroy() { if (Instance == this) Instance = null; }
@@ -23,17 +24,18 @@ namespace SuperFantasyKingdom
         public bool IsGameLoaded() => loaded;
         public bool IsUnloading() => unloading;
 
-        /// <summary>Starts a game: the old kingdom unloads, OnGameInit runs, and the game reports loaded next frame.</summary>
+        /// <summary>Starts a game: the old kingdom unloads, OnGameInit runs, and the game reports loaded once the old kingdom's objects are gone.</summary>
         public void InitGame()
         {
             loaded = false;
+            loadedFrame = Time.frameCount + 1;
             unloading = true;
             CityManager.Instance.ClearCity();
             unloading = false;
             OnGameInit?.Invoke();
         }
 
-        void LateUpdate() => loaded = true;
+        void LateUpdate() => loaded = Time.frameCount >= loadedFrame;
     }
 
     public class CityManager : MonoBehaviour
