@@ -6,6 +6,7 @@ using PinABuildCost.Example;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Buildings;
 using SuperFantasyKingdom.UI;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine;
 using Xunit;
@@ -61,15 +62,89 @@ public sealed class JobTests : System.IDisposable
         Assert.Empty(Program.PinRows(kingdom.Selection.transform));
     }
 
-    [Fact]
-    public void PinningABuildingShowsItsMaterialsOnTheHud()
+    [Theory]
+    [InlineData("Full", "Wood · 20/20", "Stone · 5/10 · 5 short")]
+    [InlineData("MissingOnly", "Stone · 5/10 · 5 short")]
+    [InlineData("Compact", "Wood · 20/20", "Stone · 5/10")]
+    public void PinningABuildingShowsItsMaterialsOnTheHud(string mode, params string[] materials)
     {
+        Restart("[HUD]\nChecklist = " + mode + "\n");
         kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
         var rows = Program.PinRows(kingdom.Selection.transform);
         Assert.Equal(2, rows.Length);
         rows[0].Press();
         Host.RunFrame();
-        Assert.Equal(new[] { "House", "Wood · 20/20", "Stone · 5/10 · 5 short" }, Program.HudLines());
+        Assert.Equal(materials.Prepend("House"), Program.HudLines());
+    }
+
+    static string Caption(Button row) => row.GetComponentInChildren<TMPro.TMP_Text>().text;
+
+    [Fact]
+    public void TheRowPinsUnpinsAndReplacesOncePerFrame()
+    {
+        kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
+        var rows = Program.PinRows(kingdom.Selection.transform);
+        Assert.All(rows, row => Assert.EndsWith("Pin Cost", Caption(row)));
+        rows[0].Press();
+        rows[1].Press();
+        Assert.Equal("House", plugin.Pinned.Title);
+        Assert.EndsWith("Unpin", Caption(rows[0]));
+        Assert.EndsWith("Replace Pin", Caption(rows[1]));
+        Host.RunFrame();
+        rows[1].Press();
+        Assert.Equal("Farm", plugin.Pinned.Title);
+        Host.RunFrame();
+        rows[1].Press();
+        Assert.Null(plugin.Pinned);
+    }
+
+    [Fact]
+    public void TheTabShortcutPinsTheSelectedRowUnlessTurnedOff()
+    {
+        void PressTab()
+        {
+            kingdom.Input.actions.FindAction("UI/Tab").Perform();
+            Host.RunFrame();
+        }
+        kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
+        EventSystem.current.SetSelectedGameObject(null);
+        PressTab();
+        Assert.Null(plugin.Pinned);
+        EventSystem.current.SetSelectedGameObject(kingdom.Selection.transform.Find("Tab0/ScrollArea/Viewport/Content/Farm").gameObject);
+        PressTab();
+        Assert.Equal("Farm", plugin.Pinned?.Title);
+        Restart("[Shortcuts]\nKeyboardShortcut = false\n");
+        kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
+        PressTab();
+        Assert.Null(plugin.Pinned);
+    }
+
+    [Fact]
+    public void ATabChangeSelectsTheFirstUsableCard()
+    {
+        kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
+        Assert.Equal("Pin cost · House", GamepadManager.Instance.GetGameObjectToSelect().name);
+    }
+
+    [Theory]
+    [InlineData("built"), InlineData("upgraded"), InlineData("removed"), InlineData("source destroyed"), InlineData("game init")]
+    public void ThePinClearsItselfWhenItsOfferIsDone(string reason)
+    {
+        if (reason == "built")
+        {
+            kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
+            Program.PinRows(kingdom.Selection.transform)[1].Press();
+        }
+        else if (reason == "source destroyed") Program.PinRows(kingdom.OfferBonfire().transform.parent.parent).Single().Press();
+        else PinOverlayCard(kingdom.House);
+        Assert.NotNull(plugin.Pinned);
+        if (reason == "built") kingdom.Selection.transform.Find("Tab0/ScrollArea/Viewport/Content/Farm").GetComponent<Button>().Press();
+        if (reason == "upgraded") CityManager.Instance.Upgrade(kingdom.House, false);
+        if (reason == "removed") CityManager.Instance.Remove(kingdom.House, true);
+        if (reason == "source destroyed") Object.Destroy(kingdom.Witch);
+        if (reason == "game init") GameManager.Instance.InitGame();
+        Refresh();
+        Assert.Null(plugin.Pinned);
     }
 
     [Fact]
