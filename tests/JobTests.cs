@@ -53,11 +53,22 @@ public sealed class JobTests : System.IDisposable
         Host.RunFrame();
     }
 
+    static int PatchedMethods() => HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains("sfk.pinabuildcost"));
+
     [Fact]
-    public void UnloadRemovesPatchesSoCardsGetNoPinRow()
+    public void LoadBindsDefaultsAndPatchesAndUnloadRemovesThem()
     {
+        var log = new System.Collections.Generic.List<string>();
+        BepInEx.Logging.ManualLogSource.Written += (level, line) => log.Add(level + " " + line);
+        Restart();
+        Assert.EndsWith("Pin a Build Cost 0.2.5 ready.", Assert.Single(log));
+        string config = File.ReadAllText(Path.Combine(Paths.ConfigPath, "sfk.pinabuildcost.cfg"));
+        foreach (string line in new[] { "Checklist = Full", "Placement = Automatic", "ReadyNotification = False", "KeyboardShortcut = True", "ControllerShortcut = True" })
+            Assert.Contains(line, config);
+        Assert.Equal(14, PatchedMethods());
         Object.Destroy(plugin);
         Host.RunFrame();
+        Assert.Equal(0, PatchedMethods());
         kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
         Assert.Empty(Program.PinRows(kingdom.Selection.transform));
     }
@@ -238,6 +249,27 @@ public sealed class JobTests : System.IDisposable
         Refresh();
         Assert.Contains("\"kind\":\"" + kind, saved);
         Assert.Equal(saved, JsonUtility.ToJson(CheckpointOffer.Capture(plugin.Pinned)));
+    }
+
+    [Fact]
+    public void ResolveRejectsRecordsThatNoLongerNameOneOffer()
+    {
+        PinOverlayCard(kingdom.House);
+        string json = JsonUtility.ToJson(CheckpointOffer.Capture(plugin.Pinned));
+        CheckpointOffer Record(System.Action<CheckpointOffer> change)
+        {
+            var record = JsonUtility.FromJson<CheckpointOffer>(json);
+            change(record);
+            return record;
+        }
+        Assert.NotNull(Record(r => { }).Resolve());
+        Assert.Null(Record(r => r.kind = "repair").Resolve());
+        Assert.Null(Record(r => r.kind = "mod:feast").Resolve());
+        Assert.Null(Record(r => r.tier = 2).Resolve());
+        Assert.Null(Record(r => r.choice += "x").Resolve());
+        Assert.Null(Record(r => (r.kind, r.tier, r.asset, r.buildingType, r.size) = ("build", 0, "Shrine", (int)BuildingType.Shrine, (int)BuildingSize.BonusMinor)).Resolve());
+        CityManager.Instance.Build(kingdom.House, kingdom.House.transform.position, true);
+        Assert.Null(Record(r => { }).Resolve());
     }
 
     [Fact]
