@@ -59,8 +59,10 @@ public sealed class JobTests : System.IDisposable
     public void LoadBindsDefaultsAndPatchesAndUnloadRemovesThem()
     {
         var log = new System.Collections.Generic.List<string>();
-        BepInEx.Logging.ManualLogSource.Written += (level, line) => log.Add(level + " " + line);
+        System.Action<BepInEx.Logging.LogLevel, string> write = (level, line) => log.Add(level + " " + line);
+        BepInEx.Logging.ManualLogSource.Written += write;
         Restart();
+        BepInEx.Logging.ManualLogSource.Written -= write;
         Assert.EndsWith("Pin a Build Cost 0.2.5 ready.", Assert.Single(log));
         string config = File.ReadAllText(Path.Combine(Paths.ConfigPath, "sfk.pinabuildcost.cfg"));
         foreach (string line in new[] { "Checklist = Full", "Placement = Automatic", "ReadyNotification = False", "KeyboardShortcut = True", "ControllerShortcut = True" })
