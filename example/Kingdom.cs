@@ -20,7 +20,7 @@ public sealed class Kingdom
 {
     public GameObject Managers, Canvas, Header, Plot, Message, Witch;
     public UIOverlayBuildingSelection Selection;
-    public BuildingCity Castle, House, Tower, Outpost;
+    public BuildingCity Castle, House, Tower;
     /// <summary>The outpost's evolution circle, where a unit of another race can rank up.</summary>
     public GameObject Circle;
     public PlayerInput Input;
@@ -139,7 +139,7 @@ public sealed class Kingdom
         k.Castle = CityManager.Instance.Build(castle, new Vector2(0, 0), true);
         k.House = CityManager.Instance.Build(house, new Vector2(100, 0), true);
         k.Tower = CityManager.Instance.Build(tower, new Vector2(200, 0), true);
-        k.Outpost = CityManager.Instance.Build(outpost, new Vector2(300, 0), true);
+        CityManager.Instance.Build(outpost, new Vector2(300, 0), true);
         k.Plot = new GameObject("Plot", typeof(BuildingButton));
         k.Plot.transform.position = new Vector3(400, 0);
         RaceManager.Instance.buildingButtons.Add(k.Plot.transform);
