@@ -161,7 +161,6 @@ namespace SuperFantasyKingdom
         public int GetBonfiresUnlocked() => m_RaceData.bonfiresUnlocked;
         public void UnlockBonfire() => m_RaceData.bonfiresUnlocked++;
         public bool HasRaceEventFlag(RaceEvent flag) => m_RaceData.flags.Contains(flag);
-        public void SetRaceEventFlag(RaceEvent flag) => m_RaceData.flags.Add(flag);
         public void AddWorldBuilding(string name) => m_RaceData.worldBuildings.Add(name);
     }
 

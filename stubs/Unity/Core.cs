@@ -18,7 +18,6 @@ public class Object
     public string name { get => GetName(); set => SetName(value); }
     private protected virtual string GetName() => objectName;
     private protected virtual void SetName(string value) => objectName = value;
-    public int GetInstanceID() => id;
 
     static bool Gone(Object o) => o is null || o.destroyed;
     public static bool operator ==(Object a, Object b) => Gone(a) ? Gone(b) : !Gone(b) && ReferenceEquals(a, b);
@@ -30,7 +29,6 @@ public class Object
 
     /// <summary>Takes effect at the end of the current (or next) Host.RunFrame.</summary>
     public static void Destroy(Object obj) { if (!Gone(obj)) Host.QueueDestroy(obj); }
-    public static void DestroyImmediate(Object obj) { if (!Gone(obj) && !obj.dying) obj.DestroyNow(); }
     internal virtual void DestroyNow() => destroyed = true;
 
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();

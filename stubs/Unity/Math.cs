@@ -114,7 +114,6 @@ public struct Rect : IEquatable<Rect>
 public static class Mathf
 {
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -123,13 +122,8 @@ public static class Mathf
     public static float Floor(float f) => MathF.Floor(f);
     /// <summary>Halves round to the even neighbour.</summary>
     public static float Round(float f) => MathF.Round(f);
-    public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0, 1);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     /// <summary>Equal within a relative tolerance of one millionth (with a tiny absolute floor).</summary>
     public static bool Approximately(float a, float b) => Math.Abs(a - b) <= Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-37f);
 }
@@ -174,5 +168,4 @@ public class RectOffset
     public int top { get; set; }
     public int bottom { get; set; }
     public int horizontal => left + right;
-    public int vertical => top + bottom;
 }

@@ -108,7 +108,6 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 

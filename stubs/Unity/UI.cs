@@ -14,7 +14,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var call in calls.ToList()) call(); }
     }
@@ -72,7 +71,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
     }
 
     public struct SpriteState
@@ -80,7 +79,6 @@ namespace UnityEngine.UI
         public Sprite highlightedSprite { get; set; }
         public Sprite pressedSprite { get; set; }
         public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     public class Selectable : MonoBehaviour
@@ -134,9 +132,6 @@ namespace UnityEngine.UI
             var children = rect.Cast<Transform>().Where(c => c.gameObject.activeSelf && c.GetComponent<LayoutElement>() is not { ignoreLayout: true }).ToList();
             return group.padding.horizontal + children.Sum(c => GetPreferredWidth((RectTransform)c)) + group.spacing * System.Math.Max(0, children.Count - 1);
         }
-
-        public static float GetPreferredHeight(RectTransform rect) =>
-            rect.GetComponent<LayoutElement>() is { preferredHeight: >= 0 } element ? element.preferredHeight : rect.rect.height;
     }
 
     public static class LayoutRebuilder
