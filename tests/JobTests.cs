@@ -112,7 +112,7 @@ public sealed class JobTests : System.IDisposable
     }
 
     [Fact]
-    public void TheTabShortcutPinsTheSelectedRowUnlessTurnedOff()
+    public void TheTabShortcutPinsTheSelectedOrHoveredRowUnlessTurnedOff()
     {
         void PressTab()
         {
@@ -123,6 +123,9 @@ public sealed class JobTests : System.IDisposable
         EventSystem.current.SetSelectedGameObject(null);
         PressTab();
         Assert.Null(plugin.Pinned);
+        EventSystem.current.MovePointer(null, kingdom.Selection.transform.Find("Tab0/ScrollArea/Viewport/Content/House").gameObject);
+        PressTab();
+        Assert.Equal("House", plugin.Pinned?.Title);
         EventSystem.current.SetSelectedGameObject(kingdom.Selection.transform.Find("Tab0/ScrollArea/Viewport/Content/Farm").gameObject);
         PressTab();
         Assert.Equal("Farm", plugin.Pinned?.Title);
