@@ -68,9 +68,13 @@ public sealed class JobTests : System.IDisposable
         foreach (string line in new[] { "Checklist = Full", "Placement = Automatic", "ReadyNotification = False", "KeyboardShortcut = True", "ControllerShortcut = True" })
             Assert.Contains(line, config);
         Assert.Equal(14, PatchedMethods());
+        kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
+        Program.PinRows(kingdom.Selection.transform)[0].Press();
+        Host.RunFrame();
         Object.Destroy(plugin);
         Host.RunFrame();
         Assert.Equal(0, PatchedMethods());
+        Assert.DoesNotContain(Object.FindObjectsOfType<RectTransform>(), r => r.name == "Pinned build cost");
         kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
         Assert.Empty(Program.PinRows(kingdom.Selection.transform));
     }

@@ -22,8 +22,7 @@ namespace UnityEngine
                 if (b.live && !b.started) { b.started = true; b.Send("Start"); }
             foreach (var b in LiveBehaviours().ToList())
                 if (b.live && b.started) b.Send("LateUpdate");
-            foreach (var obj in doomed.ToList()) if (!obj.destroyed) obj.DestroyNow();
-            doomed.Clear();
+            while (doomed.Count > 0) { var obj = doomed[0]; doomed.RemoveAt(0); if (!obj.destroyed) obj.DestroyNow(); }
             Time.frameCount++;
             Time.unscaledTime += deltaTime;
         }
