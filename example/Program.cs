@@ -18,7 +18,7 @@ public static class Program
         GameObject.FindObjectsOfType<Text>().Where(t => t.transform.IsChildOf(PinHudRoot()) && t.isActiveAndEnabled && t.text != "")
             .Select(t => t.text).ToArray();
 
-    static Transform PinHudRoot() => GameObject.FindObjectsOfType<RectTransform>().FirstOrDefault(r => r.name == "Pinned build cost");
+    public static Transform PinHudRoot() => GameObject.FindObjectsOfType<RectTransform>().FirstOrDefault(r => r.name == "Pinned build cost");
 
     /// <summary>The pin rows the plug-in drew under a screen, each a Button named "Pin cost · …".</summary>
     public static Button[] PinRows(Transform screen) =>

@@ -74,7 +74,7 @@ public sealed class JobTests : System.IDisposable
         Object.Destroy(plugin);
         Host.RunFrame();
         Assert.Equal(0, PatchedMethods());
-        Assert.DoesNotContain(Object.FindObjectsOfType<RectTransform>(), r => r.name == "Pinned build cost");
+        Assert.Null(Program.PinHudRoot());
         kingdom.Selection.GenerateSelection(kingdom.Plot, BuildingSize.Small);
         Assert.Empty(Program.PinRows(kingdom.Selection.transform));
     }
