@@ -194,7 +194,6 @@ namespace PinABuildCost {
             // Alpha is used instead of deactivating so LateUpdate keeps running and can show the
             // panel again once room appears.
             visibility.alpha = placed ? 1f : 0f;
-            sizeDirty = false;
         }
 
         /// <summary>

@@ -207,7 +207,6 @@ namespace PinABuildCost {
 			// A failed placement hides the panel with alpha 0 but leaves it active, so later
 			// frames can show it again.
 			visibility.alpha = PlaceBesideBar(screen, reserved, obstacle, sideHidden) ? 1 : 0;
-			sizeDirty = false;
 		}
 		bool PlaceBesideBar(Rect screen, Rect reserved, Rect obstacle, bool sideHidden) {
 			// The panel starts 6 units below the bar. Each side also keeps 16% of the screen width

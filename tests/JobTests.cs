@@ -92,6 +92,17 @@ public sealed class JobTests : System.IDisposable
         rows[0].Press();
         Host.RunFrame();
         Assert.Equal(materials.Prepend("House"), Program.HudLines());
+        // The pin changes while the screen leaves no room on either side; the same width returns later.
+        rows[1].Press();
+        Host.RunFrame();
+        var screen = (RectTransform)kingdom.Canvas.transform;
+        screen.sizeDelta = new Vector2(1300, 1080);
+        rows[0].Press();
+        Host.RunFrame();
+        Assert.Equal(0, Program.PinHudRoot().GetComponent<CanvasGroup>().alpha);
+        screen.sizeDelta = new Vector2(1920, 1080);
+        Host.RunFrame();
+        Assert.Equal(materials.Prepend("House"), Program.HudLines());
     }
 
     static string Caption(Button row) => row.GetComponentInChildren<TMPro.TMP_Text>().text;
