@@ -55,7 +55,7 @@ namespace PinABuildCost
 			// check below compares it with the card's current event.
 			CityEvent cityEvent = offer.eventToTrigger;
 			// May return null. A null result counts as not retired.
-			System.Func<bool> retired = UpgradeCards.TrackRemoval(building, offer);
+			Func<bool> retired = UpgradeCards.TrackRemoval(building, offer);
 			return new PinTarget(building, building.GetTitle() + " · " + label,
 					() => Costs(offer), 0,
 					cost => CityManager.Instance.DidCityEventHappen(offer.ConditionGreyedOut)

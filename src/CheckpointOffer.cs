@@ -8,10 +8,8 @@
  * already finished.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Buildings;

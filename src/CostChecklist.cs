@@ -53,5 +53,5 @@ internal sealed class CostChecklist
   internal IEnumerable<MaterialCheck> VisibleItems(ChecklistMode mode) =>
     mode == ChecklistMode.MissingOnly ? Items.Where(item => !item.IsMet) : Items;
 
-  internal static readonly CostChecklist Unavailable = new(System.Array.Empty<MaterialCheck>(), "Cost Unavailable");
+  internal static readonly CostChecklist Unavailable = new(Array.Empty<MaterialCheck>(), "Cost Unavailable");
 }

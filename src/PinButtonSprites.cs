@@ -7,7 +7,6 @@
  * sprite is returned and nothing is cached.
  */
 using System;
-using SuperFantasyKingdom;
 using UnityEngine;
 
 namespace PinABuildCost;

@@ -7,7 +7,7 @@
  * when content or a measured rectangle changes; otherwise Position returns early. When neither
  * side of the bar has room, the panel stays active but its alpha is set to zero.
  */
-using BepInEx.Configuration;
+using System.Collections.Generic;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.UI;
 using UnityEngine;
@@ -24,8 +24,8 @@ namespace PinABuildCost {
 		/// Sliced header images (non-zero sprite border) that the panel must not cover, collected
 		/// once by Create.
 		/// </summary>
-		readonly System.Collections.Generic.List<Image> headerDetails = new System.Collections.Generic.List<Image>();
-		readonly System.Collections.Generic.List<MaterialRow> materials = new System.Collections.Generic.List<MaterialRow>();
+		readonly List<Image> headerDetails = new List<Image>();
+		readonly List<MaterialRow> materials = new List<MaterialRow>();
 		/// <summary>
 		/// Reused buffer for GetWorldCorners so each Bounds call avoids allocating.
 		/// </summary>
@@ -118,7 +118,7 @@ namespace PinABuildCost {
 			hud.label = template.GetComponent<Text>();
 			hud.label.font = reference.font; hud.label.fontSize = 24; hud.label.fontStyle = reference.fontStyle;
 			hud.label.color = new Color32(255, 241, 212, 255); hud.label.alignment = TextAnchor.UpperLeft; hud.label.supportRichText = false; hud.label.raycastTarget = false;
-			((RectTransform)hud.label.transform).anchorMin = ((RectTransform)hud.label.transform).anchorMax = ((RectTransform)hud.label.transform).pivot = Vector2.up;
+			hud.label.rectTransform.anchorMin = hud.label.rectTransform.anchorMax = hud.label.rectTransform.pivot = Vector2.up;
 			// The status line is a clone of the title, so it shares its font and settings.
 			hud.status = Object.Instantiate(hud.label, hud.frame); hud.status.name = "Purchase status";
 			hud.statusRule = new GameObject("Status divider", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
@@ -139,7 +139,7 @@ namespace PinABuildCost {
 			placement = preference;
 			label.text = title;
 			status.text = checklist.Status ?? "";
-			status.color = checklist.Status == "Ready" ? MetColor : ShortColor;
+			status.color = checklist.Status == CostChecklist.Ready ? MetColor : ShortColor;
 			status.gameObject.SetActive(checklist.Status != null);
 			int index = 0;
 			foreach (var item in checklist.VisibleItems(mode)) {

@@ -105,7 +105,7 @@ namespace PinABuildCost
         /// This is a fallback for layout patches: it warns and returns the instructions unchanged,
         /// so the screen keeps working without pin actions.
         /// </summary>
-        internal static List<HarmonyLib.CodeInstruction> UnsupportedLayout(List<HarmonyLib.CodeInstruction> original, string screen)
+        internal static List<CodeInstruction> UnsupportedLayout(List<CodeInstruction> original, string screen)
         {
             Instance?.Logger.LogWarning("Unrecognized " + screen + " card layout. Automatic pin actions are unavailable on this screen.");
             return original;

@@ -8,12 +8,11 @@
  * repositions it every frame. CheckShortcut is driven from outside and fires Activate when the
  * UI/Tab binding is pressed.
  */
-using System;
-using System.Linq;
 using TMPro;
 using SuperFantasyKingdom;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 
 namespace PinABuildCost;
@@ -404,7 +403,7 @@ public sealed class PinRow : MonoBehaviour
     // A disabled action is polled by hand: any device whose control at the path is a button
     // pressed this frame counts as a press.
     foreach (var device in input.devices) {
-      var button = InputControlPath.TryFindControl<UnityEngine.InputSystem.Controls.ButtonControl>(
+      var button = InputControlPath.TryFindControl<ButtonControl>(
         device, displayedPath);
       if (button != null && button.wasPressedThisFrame) { Activate(); return; }
     }

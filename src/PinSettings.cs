@@ -4,9 +4,7 @@
  * two shortcut toggles stay private and are only read through AllowsShortcut, which picks one by
  * input kind.
  */
-using TMPro;
 using BepInEx.Configuration;
-using SuperFantasyKingdom;
 
 namespace PinABuildCost;
 

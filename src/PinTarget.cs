@@ -7,7 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Buildings;
 using UnityEngine;

@@ -1,8 +1,0 @@
-using SuperFantasyKingdom;
-using TMPro;
-using UnityEngine.UI;
-using HarmonyLib;
-
-namespace PinABuildCost
-{
-}
