@@ -18,12 +18,12 @@ namespace PinABuildCost
         {
             mesh.Clear();
             Rect rect = GetPixelAdjustedRect();
-            void Patch(int x, int y, int cw, int h, Color32 tint)
+            void Patch(int x, int y, int width, int height, Color32 tint)
             {
                 float left = rect.xMin + x * rect.width / 10f;
                 float bottom = rect.yMin + y * rect.height / 10f;
-                float right = left + cw * rect.width / 10f;
-                float top = bottom + h * rect.height / 10f;
+                float right = left + width * rect.width / 10f;
+                float top = bottom + height * rect.height / 10f;
                 int start = mesh.currentVertCount;
                 mesh.AddVert(new Vector3(left, bottom), tint, Vector2.zero);
                 mesh.AddVert(new Vector3(left, top), tint, Vector2.zero);
@@ -37,12 +37,12 @@ namespace PinABuildCost
                 ? new Color32(167, 204, 118, 255) : new Color32(194, 163, 119, 255));
             Patch(1, 1, 8, 8, new Color32(48, 35, 25, 255));
             if (!isMet) return;
-            Color32 white = new Color32(183, 227, 138, 255);
-            Patch(2, 4, 2, 2, white);
-            Patch(3, 3, 2, 2, white);
+            Color32 tick = new Color32(183, 227, 138, 255);
+            Patch(2, 4, 2, 2, tick);
+            Patch(3, 3, 2, 2, tick);
             // The tick is two 2x2 squares stepping down, then four stepping up to cell (7, 6). Its
             // top-right corner reaches (9, 8), inside the frame.
-            for (int step = 0; step < 4; step++) Patch(4 + step, 3 + step, 2, 2, white);
+            for (int step = 0; step < 4; step++) Patch(4 + step, 3 + step, 2, 2, tick);
         }
     }
 }

@@ -179,9 +179,9 @@ internal sealed class CheckpointOffer
             if (source == null) return null;
             // The next rank's unit is looked up by appending rank + 1 to the entity id, so rank 2
             // gives id + "3"; if none exists, the source's own name labels the pin.
-            Unit? target = AddressablesManager.Instance.GetUnit(source.GetEntityIdentifier() + (source.GetRank() + 1));
+            Unit? evolved = AddressablesManager.Instance.GetUnit(source.GetEntityIdentifier() + (source.GetRank() + 1));
             return EvolutionCards.ForPlot(source, button.gameObject,
-                target != null ? target.GetName(true) : source.GetName(true));
+                evolved != null ? evolved.GetName(true) : source.GetName(true));
         }
         if (kind == "build")
         {

@@ -40,12 +40,12 @@ internal static class PinButtonSprites
                 // The pressed pixels are saved before the second read overwrites the whole
                 // texture.
                 ReadSprite(pressed, width, height, copy);
-            Color[] panel = copy.GetPixels();
+            Color[] pressedPixels = copy.GetPixels();
                 ReadSprite(selected, width, height, copy);
             // Restores the center from the saved pixels; a 32x32 sprite with 4-pixel borders
             // copies x and y from 4 through 27.
             for (int y = bottom; y < bottom + middleHeight; y++)
-                    for (int x = left; x < left + middleWidth; x++) copy.SetPixel(x, y, panel[y*width+x]);
+                    for (int x = left; x < left + middleWidth; x++) copy.SetPixel(x, y, pressedPixels[y*width+x]);
             // makeNoLongerReadable frees the CPU-side pixel copy once uploaded.
             copy.Apply(false, true);
             outlinedPress = Sprite.Create(copy, new Rect(0, 0, width, height), new Vector2(.5f, .5f),

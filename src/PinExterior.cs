@@ -28,14 +28,14 @@ internal static class CapacityCards
         if (__result == null) return;
         PinPlugin.TryAttach(() =>
         {
-            string leaf = __result.transform.Find("TextName").GetComponent<TMP_Text>().text;
-            var row = PinRow.Create(__result, __result.GetComponent<Button>(), ForCapacity(building, __instance, leaf));
+            string label = __result.transform.Find("TextName").GetComponent<TMP_Text>().text;
+            var row = PinRow.Create(__result, __result.GetComponent<Button>(), ForCapacity(building, __instance, label));
             // Gamepad focus moves to the pin row so it can be reached without a mouse.
             GamepadManager.Instance.SetGameObjectToSelect(row.gameObject);
         });
     }
 
-    internal static PinTarget ForCapacity(Building building, UIBuildingOverlayElementPortal portal, string leaf)
+    internal static PinTarget ForCapacity(Building building, UIBuildingOverlayElementPortal portal, string label)
     {
             ResourceType resource = building.GetBuildingType() == BuildingType.ConcentricWalls
                 ? ResourceType.WallUpgrades : ResourceType.TowerUpgrades;
@@ -46,7 +46,7 @@ internal static class CapacityCards
             Func<bool> retired = UpgradeCards.TrackRemoval(building, portal);
             var needsSpace = AccessTools.FieldRefAccess<UIBuildingOverlayElementPortal, bool>(
                 "checkIfSpaceForUnit");
-            return new PinTarget(building, building.GetTitle() + " · " + leaf,
+            return new PinTarget(building, building.GetTitle() + " · " + label,
                 () => Price(portal, building.GetResourceQuantity(resource)), next,
                 cost => ResourceManager.Instance.CanBeBuilt(cost) && !DaytimeManager.Instance.IsNight()
                     && (!needsSpace(portal) || UnitManager.Instance.CanAddMoreUnits()),
@@ -81,17 +81,17 @@ internal static class EvolutionCards
         List<CodeInstruction> list = instructions.ToList();
         MethodInfo price = AccessTools.Method(typeof(UnitManager), "GetUpgradeCost", new[] { typeof(UnitBase) });
         MethodInfo display = AccessTools.Method(typeof(UIOverlayBuildingSelection), "DisplayCosts");
-        int cost = list.FindIndex(i => i.Calls(price));
-        int display0 = list.FindIndex(i => i.Calls(display));
+        int costAt = list.FindIndex(i => i.Calls(price));
+        int displayAt = list.FindIndex(i => i.Calls(display));
         // This requires exactly one cost call and one display call, each fed by a local load.
         // Anything else falls back without pins.
-        if (cost < 1 || display0 < cost + 3 || !BuildCards.LoadsLocal(list[cost - 1].opcode) || !BuildCards.LoadsLocal(list[display0 - 2].opcode)
+        if (costAt < 1 || displayAt < costAt + 3 || !BuildCards.LoadsLocal(list[costAt - 1].opcode) || !BuildCards.LoadsLocal(list[displayAt - 2].opcode)
             || list.Count(i => i.Calls(display)) != 1 || list.Count(i => i.Calls(price)) != 1)
             return PinPlugin.UnsupportedLayout(list, "evolution outpost");
         // Right after DisplayCosts, this reloads the unit local (the cost call's argument) and the
         // card local (two before the display call), then calls Attach with both.
-        list.InsertRange(display0 + 1, new[] { new CodeInstruction(list[cost - 1].opcode, list[cost - 1].operand),
-            new CodeInstruction(list[display0 - 2].opcode, list[display0 - 2].operand),
+        list.InsertRange(displayAt + 1, new[] { new CodeInstruction(list[costAt - 1].opcode, list[costAt - 1].operand),
+            new CodeInstruction(list[displayAt - 2].opcode, list[displayAt - 2].operand),
             CodeInstruction.Call(typeof(EvolutionCards), nameof(EvolutionCards.Attach)) });
         return list;
     }

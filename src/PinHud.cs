@@ -82,13 +82,13 @@ namespace PinABuildCost {
 			// Must come after every TrackDetails call, because its length has to match
 			// headerDetails.
 			hud.detailBounds = new Rect[hud.headerDetails.Count];
-			var layout = OverlayManager.Instance;
-			if (layout != null) {
-				hud.selection = layout.GetOverlaySelection()?.parent as RectTransform;
-				hud.tabs = layout.GetOverlayTabsSelection() as RectTransform;
+			var overlays = OverlayManager.Instance;
+			if (overlays != null) {
+				hud.selection = overlays.GetOverlaySelection()?.parent as RectTransform;
+				hud.tabs = overlays.GetOverlayTabsSelection() as RectTransform;
 				hud.selectionHeader = HeaderImages(hud.selection);
 				hud.tabsHeader = HeaderImages(hud.tabs);
-				hud.empty = layout.GetOverlayEmpty() as RectTransform;
+				hud.empty = overlays.GetOverlayEmpty() as RectTransform;
 			}
 			hud.frame = (RectTransform)frameObject.transform;
 			// Anchoring to the bar's bottom-left corner with a top-right pivot means
@@ -164,17 +164,17 @@ namespace PinABuildCost {
 					materials.Add(new MaterialRow { Caption = caption, Mark = mark, Icon = icon });
 					sizeDirty = true;
 				}
-				var source = materials[row];
+				var entry = materials[row];
 				var sprite = RaceManager.Instance.GetResourceIcon(item.Resource);
 				string named = item.Caption(mode, false), iconCaption = item.Caption(mode, true);
 				// A row needs relayout when it is being re-shown, when a caption changes, or when
 				// it gains or loses an icon, since any of these changes its indent or height.
-				sizeDirty |= !source.Caption.gameObject.activeSelf || source.NamedCaption != named || source.IconCaption != iconCaption || (source.Icon.sprite == null) != (sprite == null);
-				source.Caption.gameObject.SetActive(true);
-				source.NamedCaption = named; source.IconCaption = iconCaption;
-				source.Caption.color = item.IsMet ? MetColor : ShortColor;
-				source.Mark.IsMet = item.IsMet;
-				source.Icon.sprite = sprite;
+				sizeDirty |= !entry.Caption.gameObject.activeSelf || entry.NamedCaption != named || entry.IconCaption != iconCaption || (entry.Icon.sprite == null) != (sprite == null);
+				entry.Caption.gameObject.SetActive(true);
+				entry.NamedCaption = named; entry.IconCaption = iconCaption;
+				entry.Caption.color = item.IsMet ? MetColor : ShortColor;
+				entry.Mark.IsMet = item.IsMet;
+				entry.Icon.sprite = sprite;
 			}
 			// The divider only appears when it has both a material row above it and a status line
 			// below it.

@@ -82,14 +82,14 @@ public sealed class PinRow : MonoBehaviour
     RectTransform rightButton = null)
   {
     PinPlugin.Instance.RefreshOffer(target);
-    var link = purchase.GetComponent<PinCardLink>()?.Row;
-    if (link != null && !link.retired && link.cardRect == card.transform && link.purchaseButton == purchase) {
-      link.target = target;
-      link.Label();
-      return link;
+    var existing = purchase.GetComponent<PinCardLink>()?.Row;
+    if (existing != null && !existing.retired && existing.cardRect == card.transform && existing.purchaseButton == purchase) {
+      existing.target = target;
+      existing.Label();
+      return existing;
     }
-    if (link != null)
-      link.RetireRow();
+    if (existing != null)
+      existing.RetireRow();
     var go = new GameObject("Pin cost · " + target.Title, typeof(RectTransform));
     // The object stays inactive so the PinRow added below does not run OnEnable until owner and
     // the other fields are set at the activation near the end.
@@ -99,9 +99,9 @@ public sealed class PinRow : MonoBehaviour
     // The new row becomes the very next sibling after the card.
     rect.SetSiblingIndex(card.transform.GetSiblingIndex() + 1);
     rect.sizeDelta = new(((RectTransform)card.transform).rect.width, 44f);
-    var width = go.AddComponent<LayoutElement>();
-    width.minHeight = width.preferredHeight = 44f;
-    width.flexibleWidth = 1f;
+    var element = go.AddComponent<LayoutElement>();
+    element.minHeight = element.preferredHeight = 44f;
+    element.flexibleWidth = 1f;
     var child = new GameObject("Button", typeof(RectTransform), typeof(Image));
     var face = (RectTransform)child.transform;
     face.SetParent(rect, false);

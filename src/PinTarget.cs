@@ -51,8 +51,8 @@ internal sealed class PinTarget
     Title = level == 0 ? name : name + " · Lv " + level;
   }
 
-  internal bool Matches(Component source, int level, string action = "") =>
-    ReferenceEquals(Source, source) && Level == level && operation == action;
+  internal bool Matches(Component source, int level, string operation = "") =>
+    ReferenceEquals(Source, source) && Level == level && this.operation == operation;
   internal bool IsSameOffer(PinTarget other) =>
     other != null && Matches(other.Source, other.Level, other.operation) &&
     ReferenceEquals(definition, other.definition);
@@ -105,12 +105,12 @@ internal sealed class PinTarget
     var index = 0;
     var ready = true;
     foreach (var required in totals) {
-      var owned = required.Value;
-      var missing = free ? 0 : owned - stock(required.Key);
+      var needed = required.Value;
+      var missing = free ? 0 : needed - stock(required.Key);
       var met = missing <= 0;
       ready &= met;
-      var ownedText = free ? "Free" : $"{owned - Math.Max(missing, 0)}/{owned}";
-      items[index++] = new(required.Key, name(required.Key), ownedText, missing);
+      var quantity = free ? "Free" : $"{needed - Math.Max(missing, 0)}/{needed}";
+      items[index++] = new(required.Key, name(required.Key), quantity, missing);
     }
     // With no permitted check, the status is Ready when all stock is met and null otherwise. With
     // a check, it is Ready when permitted passes and either the purchase checks stock itself or
