@@ -20,9 +20,8 @@ using UnityEngine.Localization;
 
 namespace PinABuildCost;
 
-// A source exposes its owner and action from no common ancestor. Capture that
-// owner-specific boundary once at the menu so the stored kind names the action
-// instead of making construction, repair, upgrade, event, and capacity guess.
+// Sources share no common base type, so Capture stores the kind of action and
+// Resolve picks the matching lookup from it.
 internal sealed class CheckpointOffer
 {
     /// <summary>
@@ -45,8 +44,6 @@ internal sealed class CheckpointOffer
     /// race's building prefabs instead of live objects.
     /// </summary>
     public bool prefabOwner;
-    // A checkpoint still owned by its scene may finish and be destroyed; its
-    // prefab is permanent. Reject that source pair before mistaking it for one.
     static string Asset(string name) => name.Replace("(Clone)", "").Trim();
     /// <summary>
     /// Joins the assembly's simple name and the full type name with '/'; FindCustomOwner splits on
@@ -108,12 +105,11 @@ internal sealed class CheckpointOffer
         {
             offer.unitId = unit.GetIdentifier(); offer.asset = unit.GetEntityIdentifier();
             offer.choice = Asset(plot.name);
-            // An evolution replaces the source's scene. The definition remains
-            // the stable placement; the pooled button itself has none.
+            // The plot, not the unit, gives the stored position; Resolve finds the button there.
             position = plot.transform.position;
         }
-        // World sources have no shared ancestor, so key each by its own
-        // authored option.
+        // World sources share no common base type, so each is keyed by its own
+        // option.
         if (offer.kind is "world") offer.choice = WorldKey(source);
         offer.x = position.x; offer.y = position.y; return offer;
     }
@@ -198,8 +194,8 @@ internal sealed class CheckpointOffer
         if (buttons != null) return ResolveChoice(city!, buttons);
         return null;
     }
-    // Positions can repeat within or across lanes, so one role must identify a
-    // live source directly.
+    // Several buildings can stand at one position, so type, size and name must
+    // match as well, and only a single match counts.
     internal BuildingCity? LocateBuilding(IEnumerable<BuildingCity> buildings)
     {
         // Distinct stops a building listed twice from defeating Unique; buildings marked for

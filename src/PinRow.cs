@@ -110,7 +110,7 @@ public sealed class PinRow : MonoBehaviour
     // drawn as its graphic.
     var button = go.AddComponent<Button>();
     button.targetGraphic = faceGraphic;
-    // Borrow the locked native pressed element when one is available.
+    // Borrows the style of the game's message dialog Cancel button when it can be loaded.
     if (nativeButton == null)
       nativeButton = Resources.Load<GameObject>("UI/OverlayMessage")
         ?.transform.Find("Buttons/Cancel")?.GetComponent<Button>();
